@@ -92,8 +92,10 @@ public class Procreation : MonoBehaviour
     public float m_pregnancyChance = 0.5f;
     public float m_pregnancyDuration = 10f;
     public GameObject m_offspring;
+#pragma warning disable CS0169 // the game's caches, which the adapter clears by reflection
     private GameObject m_offspringPrefab;
     private GameObject m_myPrefab;
+#pragma warning restore CS0169
 }
 
 public class ItemDrop : MonoBehaviour
