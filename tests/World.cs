@@ -27,7 +27,8 @@ namespace DortaLia.Tests
             ObjectDB db = game.AddComponent<ObjectDB>();
             foreach (string itemName in new[] { "RawMeat", "Raspberry" })
             {
-                GameObject prefab = Item(itemName, 1, 0f);
+                GameObject prefab = new GameObject(itemName);
+                prefab.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_" + itemName.ToLowerInvariant();
                 prefab.SetActive(false);
                 db.m_items.Add(prefab);
                 Prefabs.m_prefabs.Add(prefab);
@@ -52,23 +53,24 @@ namespace DortaLia.Tests
             return creature;
         }
 
-        protected static GameObject Tame(string consumeItems = "RawMeat", Action<TameSettings> configure = null)
+        // LetMeTameYou's call for a creature, with the settings that the test changes.
+        protected static GameObject Tame(GameObject creature = null, Action<TameSettings> configure = null)
         {
-            GameObject creature = Creature<BeastAI>();
-            TameSettings settings = new TameSettings { consumeItems = consumeItems, tamingTime = 30f };
+            creature = creature ?? Creature<BeastAI>();
+            TameSettings settings = new TameSettings { consumeItems = "RawMeat", tamingTime = 30f };
             configure?.Invoke(settings);
             TameManager.AddTame(creature, settings);
             return creature;
         }
 
-        protected static GameObject Item(string prefabName, int stack, float x)
+        // An item dropped in the world: a clone of the registered prefab, sharing its item data.
+        protected static ItemDrop Drop(string prefabName, int stack, float x)
         {
-            GameObject item = new GameObject(prefabName);
-            ItemDrop drop = item.AddComponent<ItemDrop>();
-            drop.m_itemData.m_shared.m_name = "$item_" + prefabName.ToLowerInvariant();
+            ItemDrop drop = new GameObject(prefabName + "(Clone)").AddComponent<ItemDrop>();
+            drop.m_itemData.m_shared = ObjectDB.instance.GetItemPrefab(prefabName).GetComponent<ItemDrop>().m_itemData.m_shared;
             drop.m_itemData.m_stack = stack;
-            item.transform.position = new Vector3(x, 0f, 0f);
-            return item;
+            drop.transform.position = new Vector3(x, 0f, 0f);
+            return drop;
         }
 
         protected static void Run(float seconds)
