@@ -158,7 +158,7 @@ namespace UnityEngine
         public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta)
         {
             float distance = Distance(current, target);
-            if (distance <= maxDistanceDelta || distance == 0f)
+            if (distance <= maxDistanceDelta)
                 return target;
             float f = maxDistanceDelta / distance;
             return new Vector3(current.x + (target.x - current.x) * f, current.y + (target.y - current.y) * f,
