@@ -82,8 +82,8 @@ namespace DortaLia
                     return true;
 
                 GameObject go = __args[0] as GameObject;
-                object tb = __args[1];
-                if (go == null || tb == null)
+                object settings = __args[1];
+                if (go == null || settings == null)
                     return true;
 
                 string prefab = CleanPrefabName(go.name);
@@ -123,7 +123,7 @@ namespace DortaLia
                     "; shape=MonsterAI+Character/no-Humanoid/no-AnimalAI; POV=" + evidence);
 
                 string specialEgg;
-                if (HasSpecialEggConfig(tb, out specialEgg))
+                if (HasSpecialEggConfig(settings, out specialEgg))
                 {
                     Plugin.Log.LogWarning(
                         "[Generic Compatibility] prefab=" + prefab +
@@ -132,18 +132,18 @@ namespace DortaLia
                     return true;
                 }
 
-                bool removeTameable = GetBool(tb, "removeTameable", false);
+                bool removeTameable = GetBool(settings, "removeTameable", false);
                 if (removeTameable)
                     return true;
 
-                ConfigureCharacter(go, character, tb);
-                tameable = ConfigureTameable(go, tameable, tb);
-                ConfigureFood(ai, tb);
+                ConfigureCharacter(go, character, settings);
+                tameable = ConfigureTameable(go, tameable, settings);
+                ConfigureFood(ai, settings);
 
-                if (GetBool(tb, "procreation", true))
+                if (GetBool(settings, "procreation", true))
                 {
-                    proc = ConfigureProcreation(go, proc, tb);
-                    ConfigureOffspring(go, proc, tb);
+                    proc = ConfigureProcreation(go, proc, settings);
+                    ConfigureOffspring(go, proc, settings);
                 }
                 else
                 {
@@ -170,10 +170,10 @@ namespace DortaLia
             }
         }
 
-        private static void ConfigureCharacter(GameObject go, Character character, object tb)
+        private static void ConfigureCharacter(GameObject go, Character character, object settings)
         {
-            string specialGroup = GetString(tb, "specialGroup", "");
-            bool hostileToSelf = GetBool(tb, "hostileToSelf", false);
+            string specialGroup = GetString(settings, "specialGroup", "");
+            bool hostileToSelf = GetBool(settings, "hostileToSelf", false);
 
             if (!string.IsNullOrEmpty(specialGroup))
             {
@@ -189,7 +189,7 @@ namespace DortaLia
             }
         }
 
-        private static Tameable ConfigureTameable(GameObject go, Tameable tameable, object tb)
+        private static Tameable ConfigureTameable(GameObject go, Tameable tameable, object settings)
         {
             if (tameable == null)
             {
@@ -197,21 +197,21 @@ namespace DortaLia
                 Plugin.Log.LogInfo("[BeastAI Adapter] Added missing Tameable.");
             }
 
-            tameable.m_commandable = GetBool(tb, "commandable", true);
-            tameable.m_tamingTime = GetFloat(tb, "tamingTime", 1800f);
-            tameable.m_fedDuration = GetFloat(tb, "fedDuration", 600f);
+            tameable.m_commandable = GetBool(settings, "commandable", true);
+            tameable.m_tamingTime = GetFloat(settings, "tamingTime", 1800f);
+            tameable.m_fedDuration = GetFloat(settings, "fedDuration", 600f);
 
             return tameable;
         }
 
-        private static void ConfigureFood(MonsterAI ai, object tb)
+        private static void ConfigureFood(MonsterAI ai, object settings)
         {
-            ai.m_consumeRange = GetFloat(tb, "consumeRange", 2.0f);
-            ai.m_consumeSearchInterval = GetFloat(tb, "consumeSearchInterval", 10.0f);
-            ai.m_consumeSearchRange = GetFloat(tb, "consumeSearchRange", 10.0f);
+            ai.m_consumeRange = GetFloat(settings, "consumeRange", 2.0f);
+            ai.m_consumeSearchInterval = GetFloat(settings, "consumeSearchInterval", 10.0f);
+            ai.m_consumeSearchRange = GetFloat(settings, "consumeSearchRange", 10.0f);
             ai.m_consumeItems = new List<ItemDrop>();
 
-            string raw = GetString(tb, "consumeItems", "");
+            string raw = GetString(settings, "consumeItems", "");
             if (string.IsNullOrWhiteSpace(raw))
             {
                 Plugin.Log.LogWarning("[BeastAI Adapter] consumeItems is empty.");
@@ -272,7 +272,7 @@ namespace DortaLia
             }
         }
 
-        private static Procreation ConfigureProcreation(GameObject go, Procreation proc, object tb)
+        private static Procreation ConfigureProcreation(GameObject go, Procreation proc, object settings)
         {
             bool addedProc = false;
             if (proc == null)
@@ -281,8 +281,8 @@ namespace DortaLia
                 addedProc = true;
             }
 
-            proc.m_maxCreatures = GetInt(tb, "maxCreatures", 5);
-            float chance = GetFloat(tb, "pregnancyChance", 0.66f);
+            proc.m_maxCreatures = GetInt(settings, "maxCreatures", 5);
+            float chance = GetFloat(settings, "pregnancyChance", 0.66f);
 
             // A percent value instead of 0-1 is normalized, e.g. 66 -> 0.66.
             if (chance > 1.0f)
@@ -291,12 +291,12 @@ namespace DortaLia
                 chance = 0.66f;
 
             proc.m_pregnancyChance = chance;
-            proc.m_pregnancyDuration = GetFloat(tb, "pregnancyDuration", 60f);
+            proc.m_pregnancyDuration = GetFloat(settings, "pregnancyDuration", 60f);
 
             if (proc.m_updateInterval < 20f)
                 proc.m_updateInterval = 20f;
 
-            float size = GetFloat(tb, "size", 1f);
+            float size = GetFloat(settings, "size", 1f);
             proc.m_partnerCheckRange = 4f * size;
             proc.m_totalCheckRange = 10f * size;
 
@@ -313,10 +313,10 @@ namespace DortaLia
             return proc;
         }
 
-        private static void ConfigureOffspring(GameObject go, Procreation proc, object tb)
+        private static void ConfigureOffspring(GameObject go, Procreation proc, object settings)
         {
-            bool overwrite = GetBool(tb, "offspringOverwrite", false);
-            float growTime = GetFloat(tb, "growTime", 1800f);
+            bool overwrite = GetBool(settings, "offspringOverwrite", false);
+            float growTime = GetFloat(settings, "growTime", 1800f);
 
             if (proc.m_offspring != null && !overwrite)
             {
@@ -325,7 +325,7 @@ namespace DortaLia
                 return;
             }
 
-            object configuredOffspring = GetMember(tb, "offspringPrefab");
+            object configuredOffspring = GetMember(settings, "offspringPrefab");
             GameObject configuredPrefab = configuredOffspring as GameObject;
             string configuredName = configuredPrefab != null ? CleanPrefabName(configuredPrefab.name) : (configuredOffspring != null ? configuredOffspring.ToString().Trim() : "");
 
@@ -390,10 +390,10 @@ namespace DortaLia
                 myField.SetValue(proc, null);
         }
 
-        private static bool HasSpecialEggConfig(object tb, out string description)
+        private static bool HasSpecialEggConfig(object settings, out string description)
         {
             description = "";
-            object egg = GetMember(tb, "egg");
+            object egg = GetMember(settings, "egg");
             if (egg == null)
                 return false;
 
