@@ -67,7 +67,7 @@ namespace DortaLia
                     continue;
 
                 ParameterInfo[] ps = m.GetParameters();
-                if (ps.Length == 2 && ps[0].ParameterType == typeof(UnityEngine.GameObject))
+                if (ps.Length == 2 && ps[0].ParameterType == typeof(GameObject))
                     return m;
             }
 
@@ -89,11 +89,11 @@ namespace DortaLia
                 string prefab = CleanPrefabName(go.name);
                 Plugin.Log.LogInfo("[LMTY Trace] BEGIN prefab=" + prefab +
                     "; AI=" + GetBaseAIType(go) +
-                    "; " + "MonsterAI=" + (go.GetComponent<MonsterAI>() != null) +
+                    "; MonsterAI=" + (go.GetComponent<MonsterAI>() != null) +
                     "; AnimalAI=" + (go.GetComponent<AnimalAI>() != null) +
-                    "; " + "Character=" + (go.GetComponent<Character>() != null) +
+                    "; Character=" + (go.GetComponent<Character>() != null) +
                     "; Humanoid=" + (go.GetComponent<Humanoid>() != null) +
-                    "; " + "Tameable=" + (go.GetComponent<Tameable>() != null) +
+                    "; Tameable=" + (go.GetComponent<Tameable>() != null) +
                     "; Procreation=" + (go.GetComponent<Procreation>() != null));
 
                 MonsterAI ai = go.GetComponent<MonsterAI>();
@@ -132,8 +132,7 @@ namespace DortaLia
                     return true;
                 }
 
-                bool removeTameable = GetBool(settings, "removeTameable", false);
-                if (removeTameable)
+                if (GetBool(settings, "removeTameable", false))
                     return true;
 
                 ConfigureCharacter(go, character, settings);
@@ -163,7 +162,7 @@ namespace DortaLia
                 // On success, do NOT run original LMTY TameManager.AddTame.
                 return false;
             }
-          catch (Exception ex)
+            catch (Exception ex)
             {
                 Plugin.Log.LogError("[BeastAI Adapter] Adapter failed. Falling back to original LMTY AddTame.\n" + ex);
                 return true;
@@ -398,10 +397,9 @@ namespace DortaLia
                 return false;
 
             string text;
-            Type t = egg.GetType();
             if (egg is string)
                 text = ((string)egg).Trim();
-            else if (t.IsEnum)
+            else if (egg.GetType().IsEnum)
                 text = egg.ToString().Trim();
             else
                 return false;
