@@ -1,6 +1,5 @@
 using System;
 using System.Reflection;
-using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 
@@ -244,17 +243,17 @@ internal sealed class BeastAIConsumeBridge : MonoBehaviour
 
             before = Mathf.Max(0f, _tameable.m_tamingTime);
             zdo.Set("TameTimeLeft", before);
-	            _lastObservedTimeLeft = before;
-	            _nativeObservationElapsed = 0f;
-	            _nativeProgressConfirmed = false;
-	            _fallbackActivated = false;
-	            _observationLogged = false;
+            _lastObservedTimeLeft = before;
+            _nativeObservationElapsed = 0f;
+            _nativeProgressConfirmed = false;
+            _fallbackActivated = false;
+            _observationLogged = false;
 
-	            Plugin.Log.LogWarning(
-	                "[Adaptive Taming] Fed creature had no TameTimeLeft; initialized countdown: prefab=" +
-	                CleanName(gameObject.name) +
-	                "; TameTimeLeft=" + before.ToString("0.0") +
-	                "; TameLastFeeding=" + lastFeeding);
+            Plugin.Log.LogWarning(
+                "[Adaptive Taming] Fed creature had no TameTimeLeft; initialized countdown: prefab=" +
+                CleanName(gameObject.name) +
+                "; TameTimeLeft=" + before.ToString("0.0") +
+                "; TameLastFeeding=" + lastFeeding);
         }
 
         if (alerted)
@@ -274,65 +273,65 @@ internal sealed class BeastAIConsumeBridge : MonoBehaviour
             return;
         }
 
-	        if (_lastObservedTimeLeft >= 0f && before < _lastObservedTimeLeft - 0.01f)
-	        {
-	            if (!_nativeProgressConfirmed)
-	            {
-	                Plugin.Log.LogInfo(
-	                    "[Adaptive Taming] Native progress detected; fallback remains inactive: prefab=" +
-	                    CleanName(gameObject.name) +
-	                    "; previous=" +
-	                    _lastObservedTimeLeft.ToString("0.0") +
-	                    "; current=" +
-	                    before.ToString("0.0"));
-	            }
+        if (_lastObservedTimeLeft >= 0f && before < _lastObservedTimeLeft - 0.01f)
+        {
+            if (!_nativeProgressConfirmed)
+            {
+                Plugin.Log.LogInfo(
+                    "[Adaptive Taming] Native progress detected; fallback remains inactive: prefab=" +
+                    CleanName(gameObject.name) +
+                    "; previous=" +
+                    _lastObservedTimeLeft.ToString("0.0") +
+                    "; current=" +
+                    before.ToString("0.0"));
+            }
 
-	            _nativeProgressConfirmed = true;
-	            _fallbackActivated = false;
-	            _nativeObservationElapsed = 0f;
-	            _lastObservedTimeLeft = before;
-	            return;
-	        }
+            _nativeProgressConfirmed = true;
+            _fallbackActivated = false;
+            _nativeObservationElapsed = 0f;
+            _lastObservedTimeLeft = before;
+            return;
+        }
 
-	        if (_nativeProgressConfirmed)
-	        {
-	            _lastObservedTimeLeft = before;
-	            return;
-	        }
+        if (_nativeProgressConfirmed)
+        {
+            _lastObservedTimeLeft = before;
+            return;
+        }
 
-	        _nativeObservationElapsed += elapsed;
+        _nativeObservationElapsed += elapsed;
 
-	        if (!_fallbackActivated && _nativeObservationElapsed < NativeObservationWindow)
-	        {
-	            if (!_observationLogged)
-	            {
-	                _observationLogged = true;
+        if (!_fallbackActivated && _nativeObservationElapsed < NativeObservationWindow)
+        {
+            if (!_observationLogged)
+            {
+                _observationLogged = true;
 
-	                Plugin.Log.LogInfo(
-	                    "[Adaptive Taming] Observing native timer before fallback: prefab=" +
-	                    CleanName(gameObject.name) +
-	                    "; window=" +
-	                    NativeObservationWindow.ToString("0") +
-	                    "s; TameTimeLeft=" +
-	                    before.ToString("0.0"));
-	            }
+                Plugin.Log.LogInfo(
+                    "[Adaptive Taming] Observing native timer before fallback: prefab=" +
+                    CleanName(gameObject.name) +
+                    "; window=" +
+                    NativeObservationWindow.ToString("0") +
+                    "s; TameTimeLeft=" +
+                    before.ToString("0.0"));
+            }
 
-	            _lastObservedTimeLeft = before;
-	            return;
-	        }
+            _lastObservedTimeLeft = before;
+            return;
+        }
 
-	        if (!_fallbackActivated)
-	        {
-	            _fallbackActivated = true;
+        if (!_fallbackActivated)
+        {
+            _fallbackActivated = true;
 
-	            Plugin.Log.LogWarning(
-	                "[Adaptive Taming] Native timer did not advance; fallback activated: prefab=" +
-	                CleanName(gameObject.name) +
-	                "; observed=" +
-	                _nativeObservationElapsed.ToString("0.0") + "s" +
-	                "; TameTimeLeft=" +
-	                before.ToString("0.0"));
-	        }
+            Plugin.Log.LogWarning(
+                "[Adaptive Taming] Native timer did not advance; fallback activated: prefab=" +
+                CleanName(gameObject.name) +
+                "; observed=" +
+                _nativeObservationElapsed.ToString("0.0") + "s" +
+                "; TameTimeLeft=" +
+                before.ToString("0.0"));
+        }
 
         try
         {
@@ -534,16 +533,16 @@ internal sealed class BeastAIConsumeBridge : MonoBehaviour
                     {
                         remaining = _tameable.m_tamingTime;
                         zdo.Set("TameTimeLeft", remaining);
-	                        initialized = true;
-	                    }
+                        initialized = true;
+                    }
 
-	                    _lastObservedTimeLeft = remaining;
-	                    _nativeObservationElapsed = 0f;
-	                    _nativeProgressConfirmed = false;
-	                    _fallbackActivated = false;
-	                    _observationLogged = false;
+                    _lastObservedTimeLeft = remaining;
+                    _nativeObservationElapsed = 0f;
+                    _nativeProgressConfirmed = false;
+                    _fallbackActivated = false;
+                    _observationLogged = false;
 
-	                    Plugin.Log.LogInfo(
+                    Plugin.Log.LogInfo(
                         "[BeastAI Feed] Feeding state updated: TameLastFeeding=" +
                         tick +
                         "; TameTimeLeft=" +
